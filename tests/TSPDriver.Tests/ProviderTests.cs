@@ -113,15 +113,19 @@ namespace TSPDriver.Tests {
         private static void WithConsoleInput(string answers, Action action) {
             var file = Path.Combine(DataFolder, "answers.txt");
             File.WriteAllText(file, answers);
-            var console = dup(0);
+            var console = dup(0); // -1 where this process has no console input
             var input = open(file, 0);
-            dup2(input, 0);
-            close(input);
+            if (input != 0) {
+                dup2(input, 0);
+                close(input);
+            }
             try {
                 action();
             } finally {
-                dup2(console, 0);
-                close(console);
+                if (console >= 0) {
+                    dup2(console, 0);
+                }
+                close(console >= 0 ? console : 0);
             }
         }
     }
