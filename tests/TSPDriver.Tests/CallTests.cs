@@ -22,12 +22,6 @@ namespace TSPDriver.Tests {
             CallState(LINECALLSTATE_CONNECTED, TapiHandleBase + hdCall);
         }
 
-        private int MakeCall(string number, int htCall = PlacedCall) {
-            uint hdCall;
-            var result = TspDriver.TSPI_lineMakeCall(1, null, (uint*)htCall, &hdCall, number, 0, null);
-            return result == 0 ? (int)hdCall : result;
-        }
-
         [Fact]
         public void CallRingingAtTheIntegratorIsOfferedWithItsCallerId() {
             FarEnd("ring 5551234 Alice Smith");
@@ -75,7 +69,7 @@ namespace TSPDriver.Tests {
             Assert.Equal(0, TspDriver.TSPI_lineSetupTransfer(3, (uint*)3, null, null, null));
             TspDriver.TSPI_lineHold(4, (uint*)3);
             CallState(LINECALLSTATE_ONHOLD, TapiHandleBase + 3);
-            Assert.Equal(4, MakeCall("300"));
+            Assert.Equal((0, 4), MakeCall("300", PlacedCall));
             FarEnd("answer 300");
             CallState(LINECALLSTATE_CONNECTED, PlacedCall);
             Assert.Equal(0, TspDriver.TSPI_lineCompleteTransfer(5, (uint*)3, (uint*)4, null, 0));
@@ -85,7 +79,7 @@ namespace TSPDriver.Tests {
 
         [Fact]
         public void PlacedCallBecomesTheCallTapiHoldsAndConnectsWhenAnswered() {
-            Assert.Equal(1, MakeCall("T5550001"));
+            Assert.Equal((0, 1), MakeCall("T5550001", PlacedCall));
             var dialing = CallState(LINECALLSTATE_DIALING, PlacedCall, CallState(LINECALLSTATE_DIALTONE, PlacedCall));
             Assert.Equal(0, Fill<Tapi.LINECALLINFO>(p => TspDriver.TSPI_lineGetCallInfo((uint*)1, (void*)p), out var info, out var bytes));
             Assert.Equal("5550001", Text(bytes, info.dwCalledIDOffset, info.dwCalledIDSize));
@@ -102,23 +96,18 @@ namespace TSPDriver.Tests {
             Open();
         }
 
-        private static int MakeCall(string number, int htCall) {
-            uint hdCall;
-            return TspDriver.TSPI_lineMakeCall(1, null, (uint*)htCall, &hdCall, number, 0, null);
-        }
-
         [Fact]
         public void IntegratorThatPlacesCallsItselfGetsItsUrlOpenedByTheDriversUiDll() {
-            Assert.Equal(0, MakeCall("5550001", 200));
+            Assert.Equal(0, MakeCall("5550001", 200).Result);
             Assert.Equal($"{typeof(TspDriver).Assembly.Location} https://crm.example/dial?number=5550001", DialogParams);
         }
 
         [Fact]
         public void CallBeingPlacedBlocksAnotherAndGoesIdleWhenItNeverAppears() {
-            Assert.Equal(0, MakeCall("5550001", 200));
-            Assert.Equal((int)Tapi.TapiError.LINEERR_INUSE, MakeCall("5550002", 201));
+            Assert.Equal(0, MakeCall("5550001", 200).Result);
+            Assert.Equal((int)Tapi.TapiError.LINEERR_INUSE, MakeCall("5550002", 201).Result);
             Event(LINE_CALLSTATE, 200, LINECALLSTATE_IDLE);
-            Assert.Equal(0, MakeCall("5550002", 201));
+            Assert.Equal(0, MakeCall("5550002", 201).Result);
         }
     }
 }

@@ -74,6 +74,12 @@ namespace TSPDriver.Tests {
             }
         }
 
+        // Places a call that TAPI holds as htCall: the driver's result and its handle of the call.
+        protected static (int Result, int HdCall) MakeCall(string number, int htCall) {
+            uint hdCall = 0;
+            return (TspDriver.TSPI_lineMakeCall(1, null, (uint*)htCall, &hdCall, number, 0, null), (int)hdCall);
+        }
+
         // The far end of the Integrator's line: ring NUMBER [NAME], answer NUMBER, hangup NUMBER
         protected static void FarEnd(string line) => File.AppendAllText(Path.Combine(DataFolder, "Integrator", "calls.txt"), line + "\n");
 
