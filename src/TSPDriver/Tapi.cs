@@ -372,7 +372,7 @@ namespace UcFullDriver {
         public SYSTEMTIME tStateEntryTime;
         }
 
-        // the TSPI 2.x part (252 bytes, the size TSPI_lineGetDevCaps checks for), without TAPI 2.2's and 3.0's fields
+        // tapi.h's fields up to dwDeviceClassesOffset: the 252 bytes that TSPI_lineGetDevCaps checks for (PermanentLineGuid on are left out)
         [StructLayout(LayoutKind.Sequential, Pack = 1)]
         public struct LINEDEVCAPS {
         public int dwTotalSize;
