@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Runtime.InteropServices;
+using Microsoft.Win32;
 using UcFullDriver;
 using Xunit;
 
@@ -86,6 +87,8 @@ namespace TSPDriver.Tests {
                 File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(driverFolder, file), true);
             }
             File.Delete(SettingsFile);
+            // Mono keeps registry changes in memory for a while: the new domain reads the registry's files
+            Registry.LocalMachine.OpenSubKey(@"SOFTWARE\Integrator Tapi Driver").Flush();
             var domain = AppDomain.CreateDomain("TAPISRV", null, new AppDomainSetup { ApplicationBase = driverFolder });
             try {
                 domain.DoCallBack(StartInThisDomain);
