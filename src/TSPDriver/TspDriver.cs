@@ -579,9 +579,9 @@ namespace UcFullDriver {
             _tapiCalls.PendingSystemId = (int)htCall; 
 
             *lphCall = (uint)pendingId;
-            if (lpszDestAddress.StartsWith("T") 
+            if (lpszDestAddress != null && (lpszDestAddress.StartsWith("T") 
                 || lpszDestAddress.StartsWith("P")
-                ) {
+                )) {
                 lpszDestAddress = lpszDestAddress.Substring(1);
             }
             

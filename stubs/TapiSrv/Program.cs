@@ -10,7 +10,7 @@ namespace TapiSrv {
     internal static unsafe class Program {
         private const uint ProviderId = 1;
         private const int BufferSize = 4096;
-        private const string Commands = "Commands: caps | makecall NUMBER | answer H | drop H | hold H | unhold H | transfer H NUMBER | redirect H NUMBER"
+        private const string Commands = "Commands: caps | makecall [NUMBER] | answer H | drop H | hold H | unhold H | transfer H NUMBER | redirect H NUMBER"
                                         + " | setuptransfer H | completetransfer H CONSULT | info H | status H | closecall H | config | quit";
 
         // TAPI's handle for each call -> the driver's handle, H in the commands
@@ -48,7 +48,7 @@ namespace TapiSrv {
             var number = words.Length > 2 ? words[2] : null;
             switch (words[0]) {
                 case "caps": Caps(hdLine); break;
-                case "makecall" when words.Length == 2: MakeCall(hdLine, words[1]); break;
+                case "makecall" when words.Length <= 2: MakeCall(hdLine, words.Length == 2 ? words[1] : null); break;
                 case "answer" when hCall != null: Print("TSPI_lineAnswer", TspDriver.TSPI_lineAnswer(++_lastRequest, hCall, null, 0)); break;
                 case "drop" when hCall != null: Print("TSPI_lineDrop", TspDriver.TSPI_lineDrop(++_lastRequest, hCall, null, 0)); break;
                 case "hold" when hCall != null: Print("TSPI_lineHold", TspDriver.TSPI_lineHold(++_lastRequest, hCall)); break;

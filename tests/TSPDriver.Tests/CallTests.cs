@@ -86,6 +86,8 @@ namespace TSPDriver.Tests {
             FarEnd("answer 5550001");
             CallState(LINECALLSTATE_CONNECTED, PlacedCall, CallState(LINECALLSTATE_RINGBACK, PlacedCall, dialing));
             Assert.False(AnyEvent(Tapi.LineCallbackMessage.LINE_NEWCALL));
+            Assert.Equal((0, 2), MakeCall(null, PlacedCall + 1)); // no address: TAPI asks for dial tone
+            CallState(LINECALLSTATE_DIALTONE, PlacedCall + 1);
         }
     }
 
