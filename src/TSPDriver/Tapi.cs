@@ -34,12 +34,9 @@ namespace UcFullDriver {
             LINEERR_OPERATIONUNAVAIL = unchecked((int)0x80000049)
         }
 
-        public enum LINE_EVENT : uint {
-            LINE_CALLINFO = 1,
-            LINE_CALLSTATE = 2
-        }
-
         public enum LineCallbackMessage : uint {
+            LINE_CALLINFO = 1,
+            LINE_CALLSTATE = 2,
             LINE_NEWCALL = 500,
             LINE_CREATEDIALOGINSTANCE = 503
         }
@@ -76,16 +73,10 @@ namespace UcFullDriver {
             LINECALLINFOSTATE_MEDIAMODE = 0x00000010,
             LINECALLINFOSTATE_APPSPECIFIC = 0x00000020,
             LINECALLINFOSTATE_CALLID = 0x00000040,
+            LINECALLINFOSTATE_ORIGIN = 0x00000100,
             LINECALLINFOSTATE_NUMOWNERINCR = 0x00000800,
             LINECALLINFOSTATE_NUMOWNERDECR = 0x00001000,
             LINECALLINFOSTATE_NUMMONITORS = 0x00002000,
-            LINECALLINFOSTATE_CALLERID = 0x00008000,
-            LINECALLINFOSTATE_CALLEDID = 0x00010000
-        }
-
-        [Flags]
-        public enum LINECALLINFOSTATE : uint {
-            LINECALLINFOSTATE_ORIGIN = 0x00000100,
             LINECALLINFOSTATE_CALLERID = 0x00008000,
             LINECALLINFOSTATE_CALLEDID = 0x00010000
         }

@@ -616,7 +616,7 @@ namespace UcFullDriver {
             if (_tapiCalls.PendingSystemId == systemId) {
                 _tapiCalls.PendingCallId = int.MinValue;
                 _tapiCalls.PendingSystemId = int.MinValue;
-                FnEventProc(HtLine, new IntPtr(systemId), (uint)Tapi.LINE_EVENT.LINE_CALLSTATE, (IntPtr)Tapi.CallState.LINECALLSTATE_IDLE, 
+                FnEventProc(HtLine, new IntPtr(systemId), (uint)Tapi.LineCallbackMessage.LINE_CALLSTATE, (IntPtr)Tapi.CallState.LINECALLSTATE_IDLE, 
                     IntPtr.Zero, new IntPtr(4));
             } 
             DebugOutput($"-TSPI_lineMakeCall.Thread()");
@@ -814,15 +814,15 @@ namespace UcFullDriver {
             DebugOutput($"Updated: {call.MyTapiId}: {call.Dto.Id} : {call.SerializeToJson(Formatting.None)}");
             var dwParam2 = 0;
             if ((call.Changes & CallChange.LINECALLINFO) != 0) {
-                dwParam2 |= (int)Tapi.LINECALLINFOSTATE.LINECALLINFOSTATE_CALLERID;
+                dwParam2 |= (int)Tapi.CallInfoState.LINECALLINFOSTATE_CALLERID;
             }
 
             if ((call.Changes & CallChange.LINECALLSTATUS) != 0) {
-                dwParam2 |= (int)Tapi.LINECALLINFOSTATE.LINECALLINFOSTATE_CALLEDID;
+                dwParam2 |= (int)Tapi.CallInfoState.LINECALLINFOSTATE_CALLEDID;
             }
 
             if ((call.Changes & CallChange.State) != 0) {
-                dwParam2 |= (int)Tapi.LINECALLINFOSTATE.LINECALLINFOSTATE_ORIGIN;
+                dwParam2 |= (int)Tapi.CallInfoState.LINECALLINFOSTATE_ORIGIN;
             }
 
             if (call.Dto.CallState != call.LastCallState) {
@@ -831,30 +831,30 @@ namespace UcFullDriver {
                     if (state == (int) Tapi.CallState.LINECALLSTATE_DIALING && 
                         call.LastCallState == CallState.NONE) {
                         // Send dial tone event first
-                        FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (Int32) Tapi.LINE_EVENT.LINE_CALLSTATE, 
+                        FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (uint) Tapi.LineCallbackMessage.LINE_CALLSTATE, 
                             (IntPtr)Tapi.CallState.LINECALLSTATE_DIALTONE, IntPtr.Zero, new IntPtr(4));
                     }
                         
                     if (state == (int) Tapi.CallState.LINECALLSTATE_CONNECTED &&
                         call.LastCallState == CallState.DIALING) {
                         // Send ringback event first
-                        FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (Int32) Tapi.LINE_EVENT.LINE_CALLSTATE, 
+                        FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (uint) Tapi.LineCallbackMessage.LINE_CALLSTATE, 
                             (IntPtr)Tapi.CallState.LINECALLSTATE_RINGBACK, IntPtr.Zero, new IntPtr(4));
                     }
                         
-                    FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (Int32) Tapi.LINE_EVENT.LINE_CALLSTATE, 
+                    FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (uint) Tapi.LineCallbackMessage.LINE_CALLSTATE, 
                         (IntPtr)state, IntPtr.Zero, new IntPtr(4));
                 }
             }
 
             if (dwParam2 != 0) {
-                FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (Int32) Tapi.LINE_EVENT.LINE_CALLINFO, (IntPtr) dwParam2, IntPtr.Zero, IntPtr.Zero);
+                FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (uint) Tapi.LineCallbackMessage.LINE_CALLINFO, (IntPtr) dwParam2, IntPtr.Zero, IntPtr.Zero);
             } 
         }
 
         private static void OnCallRemoved(Call call) {
             DebugOutput($"Removed: {call.MyTapiId}: {call.Dto.Id} : {call.SerializeToJson(Formatting.None)}");
-            FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (Int32) Tapi.LINE_EVENT.LINE_CALLSTATE, 
+            FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (uint) Tapi.LineCallbackMessage.LINE_CALLSTATE, 
                 (IntPtr)Tapi.CallState.LINECALLSTATE_IDLE, IntPtr.Zero, new IntPtr(4));
         }
 

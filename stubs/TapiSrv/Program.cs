@@ -121,11 +121,11 @@ namespace TapiSrv {
                     Marshal.WriteInt32(param2, tapiHandle);
                     Console.WriteLine($"LINE_NEWCALL call {param1}");
                     break;
-                case (uint)Tapi.LINE_EVENT.LINE_CALLSTATE:
+                case (uint)Tapi.LineCallbackMessage.LINE_CALLSTATE:
                     Console.WriteLine($"LINE_CALLSTATE call {DriverHandle(htCall)} {(Tapi.CallState)param1.ToInt32()}");
                     break;
-                case (uint)Tapi.LINE_EVENT.LINE_CALLINFO:
-                    Console.WriteLine($"LINE_CALLINFO call {DriverHandle(htCall)} {(Tapi.LINECALLINFOSTATE)param1.ToInt32()}");
+                case (uint)Tapi.LineCallbackMessage.LINE_CALLINFO:
+                    Console.WriteLine($"LINE_CALLINFO call {DriverHandle(htCall)} {(Tapi.CallInfoState)param1.ToInt32()}");
                     break;
                 case (uint)Tapi.LineCallbackMessage.LINE_CREATEDIALOGINSTANCE:
                     var dialog = (Tapi.TUISPICREATEDIALOGINSTANCEPARAMS)Marshal.PtrToStructure(param1, typeof(Tapi.TUISPICREATEDIALOGINSTANCEPARAMS));

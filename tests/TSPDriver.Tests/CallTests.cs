@@ -1,7 +1,7 @@
 using UcFullDriver;
 using Xunit;
 using static UcFullDriver.Tapi.CallState;
-using static UcFullDriver.Tapi.LINE_EVENT;
+using static UcFullDriver.Tapi.LineCallbackMessage;
 
 namespace TSPDriver.Tests {
     public unsafe class CallTests : TapiHost {
@@ -25,10 +25,10 @@ namespace TSPDriver.Tests {
         [Fact]
         public void CallRingingAtTheIntegratorIsOfferedWithItsCallerId() {
             FarEnd("ring 5551234 Alice Smith");
-            var newCall = Event(Tapi.LineCallbackMessage.LINE_NEWCALL, TapiHandleBase + 1, 1);
+            var newCall = Event(LINE_NEWCALL, TapiHandleBase + 1, 1);
             Assert.True(newCall < CallState(LINECALLSTATE_OFFERING, TapiHandleBase + 1));
-            Event(LINE_CALLINFO, TapiHandleBase + 1, Tapi.LINECALLINFOSTATE.LINECALLINFOSTATE_CALLERID
-                                                     | Tapi.LINECALLINFOSTATE.LINECALLINFOSTATE_CALLEDID | Tapi.LINECALLINFOSTATE.LINECALLINFOSTATE_ORIGIN);
+            Event(LINE_CALLINFO, TapiHandleBase + 1, Tapi.CallInfoState.LINECALLINFOSTATE_CALLERID
+                                                     | Tapi.CallInfoState.LINECALLINFOSTATE_CALLEDID | Tapi.CallInfoState.LINECALLINFOSTATE_ORIGIN);
             Assert.Equal(0, Fill<Tapi.LINECALLINFO>(p => TspDriver.TSPI_lineGetCallInfo((uint*)1, (void*)p), out var info, out var bytes));
             Assert.Equal(("5551234", "Alice Smith", "201"), (Text(bytes, info.dwCallerIDOffset, info.dwCallerIDSize),
                 Text(bytes, info.dwCallerIDNameOffset, info.dwCallerIDNameSize), Text(bytes, info.dwCalledIDOffset, info.dwCalledIDSize)));
@@ -85,7 +85,7 @@ namespace TSPDriver.Tests {
             Assert.Equal("5550001", Text(bytes, info.dwCalledIDOffset, info.dwCalledIDSize));
             FarEnd("answer 5550001");
             CallState(LINECALLSTATE_CONNECTED, PlacedCall, CallState(LINECALLSTATE_RINGBACK, PlacedCall, dialing));
-            Assert.False(AnyEvent(Tapi.LineCallbackMessage.LINE_NEWCALL));
+            Assert.False(AnyEvent(LINE_NEWCALL));
             Assert.Equal((0, 2), MakeCall(null, PlacedCall + 1)); // no address: TAPI asks for dial tone
             CallState(LINECALLSTATE_DIALTONE, PlacedCall + 1);
         }
