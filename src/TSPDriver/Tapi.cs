@@ -85,7 +85,7 @@ namespace UcFullDriver {
         public enum CallFeature : uint {
             LINECALLFEATURE_ANSWER = 0x00000004,
             LINECALLFEATURE_BLINDTRANSFER = 0x00000008,
-            LINECALLFEATURE_COMPLETETRANSFER = 0x00000020, // tapi.h: LINECALLFEATURE_COMPLETETRANSF
+            LINECALLFEATURE_COMPLETETRANSF = 0x00000020,
             LINECALLFEATURE_DIAL = 0x00000040,
             LINECALLFEATURE_DROP = 0x00000080,
             LINECALLFEATURE_GENERATEDIGITS = 0x00000200,
@@ -121,7 +121,7 @@ namespace UcFullDriver {
             LINEADDRESSSHARING_PRIVATE = 0x00000001
         }
 
-        public enum BearMode : uint {
+        public enum BearerMode : uint {
             LINEBEARERMODE_VOICE = 0x00000001
         }
 
@@ -151,8 +151,8 @@ namespace UcFullDriver {
         }
 
         public enum StringFormat : uint {
-            LINESTRINGFORMAT_ASCII = 0x00000001,  // tapi.h: STRINGFORMAT_ASCII
-            LINESTRINGFORMAT_UNICODE = 0x00000003 // tapi.h: STRINGFORMAT_UNICODE
+            STRINGFORMAT_ASCII = 0x00000001,
+            STRINGFORMAT_UNICODE = 0x00000003
         }
 
         [Flags]

@@ -234,7 +234,7 @@ namespace UcFullDriver {
             Caps.dwCallFeatures = (uint)(
                 Tapi.CallFeature.LINECALLFEATURE_ANSWER
                 | Tapi.CallFeature.LINECALLFEATURE_BLINDTRANSFER
-                | Tapi.CallFeature.LINECALLFEATURE_COMPLETETRANSFER
+                | Tapi.CallFeature.LINECALLFEATURE_COMPLETETRANSF
                 | Tapi.CallFeature.LINECALLFEATURE_DIAL
                 | Tapi.CallFeature.LINECALLFEATURE_DROP
                 | Tapi.CallFeature.LINECALLFEATURE_GENERATEDIGITS
@@ -354,7 +354,7 @@ namespace UcFullDriver {
             Info.dwCallID = call.MyTapiId;
             Info.dwMediaMode = (uint) Tapi.MediaMode.LINEMEDIAMODE_INTERACTIVEVOICE;
             Info.dwLineDeviceID = 0;
-            Info.dwBearerMode = (uint)Tapi.BearMode.LINEBEARERMODE_VOICE;
+            Info.dwBearerMode = (uint)Tapi.BearerMode.LINEBEARERMODE_VOICE;
             Info.dwReason = (uint) Tapi.CallReason.DIRECT;
             Info.dwNeededSize = (int)(Tapi.cLineCallInfo + UsedSize);
             Info.dwUsedSize = Math.Min((int)dwTotalSize, Info.dwNeededSize);
@@ -420,9 +420,9 @@ namespace UcFullDriver {
                 return Tapi.cSuccess;
             }
             Caps.dwPermanentLineID = 0x1000001;
-            Caps.dwStringFormat = (uint)(Tapi.StringFormat.LINESTRINGFORMAT_ASCII | Tapi.StringFormat.LINESTRINGFORMAT_UNICODE);
+            Caps.dwStringFormat = (uint)(Tapi.StringFormat.STRINGFORMAT_ASCII | Tapi.StringFormat.STRINGFORMAT_UNICODE);
             Caps.dwAddressModes = (uint)(Tapi.AddressModes.LINEADDRESSMODE_ADDRESSID | Tapi.AddressModes.LINEADDRESSMODE_DIALABLEADDR);
-            Caps.dwBearerModes = (uint)( Tapi.BearMode.LINEBEARERMODE_VOICE);
+            Caps.dwBearerModes = (uint)( Tapi.BearerMode.LINEBEARERMODE_VOICE);
             Caps.dwMediaModes = (uint)( Tapi.MediaMode.LINEMEDIAMODE_INTERACTIVEVOICE );
             Caps.dwNumAddresses = 1;
             Caps.dwDevCapFlags = 0;
@@ -894,7 +894,7 @@ namespace UcFullDriver {
                 ret |= (int) Tapi.CallFeature.LINECALLFEATURE_ANSWER;
             }
             if (callActions.HasFlag(CallAction.TRANSFER_COMPLETE)) {
-                ret |= (int) Tapi.CallFeature.LINECALLFEATURE_COMPLETETRANSFER;
+                ret |= (int) Tapi.CallFeature.LINECALLFEATURE_COMPLETETRANSF;
             }
             if (callActions.HasFlag(CallAction.TRANSFER_CONSULT)) {
                 ret |= (int) Tapi.CallFeature.LINECALLFEATURE_SETUPTRANSFER;
