@@ -435,7 +435,7 @@ namespace UcFullDriver {
                 Tapi.LineFeature.LINEFEATURE_MAKECALL
             );
             
-            if (dwTotalSize > 252) {
+            if (dwTotalSize > Tapi.cLineDevCaps) {
                 DebugOutput("TSPI_lineGetDevCaps:Adding additional data");
                 Caps.dwLineNameOffset = (int)Tapi.cLineDevCaps + AddNextData(ref Caps.Data, ref UsedSize, ref OffsetSize, Name);
                 Caps.dwLineNameSize = OffsetSize;
@@ -617,7 +617,7 @@ namespace UcFullDriver {
                 _tapiCalls.PendingCallId = int.MinValue;
                 _tapiCalls.PendingSystemId = int.MinValue;
                 FnEventProc(HtLine, new IntPtr(systemId), (uint)Tapi.LineCallbackMessage.LINE_CALLSTATE, (IntPtr)Tapi.CallState.LINECALLSTATE_IDLE, 
-                    IntPtr.Zero, new IntPtr(4));
+                    IntPtr.Zero, (IntPtr)Tapi.MediaMode.LINEMEDIAMODE_INTERACTIVEVOICE);
             } 
             DebugOutput($"-TSPI_lineMakeCall.Thread()");
         }
@@ -832,18 +832,18 @@ namespace UcFullDriver {
                         call.LastCallState == CallState.NONE) {
                         // Send dial tone event first
                         FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (uint) Tapi.LineCallbackMessage.LINE_CALLSTATE, 
-                            (IntPtr)Tapi.CallState.LINECALLSTATE_DIALTONE, IntPtr.Zero, new IntPtr(4));
+                            (IntPtr)Tapi.CallState.LINECALLSTATE_DIALTONE, IntPtr.Zero, (IntPtr)Tapi.MediaMode.LINEMEDIAMODE_INTERACTIVEVOICE);
                     }
                         
                     if (state == (int) Tapi.CallState.LINECALLSTATE_CONNECTED &&
                         call.LastCallState == CallState.DIALING) {
                         // Send ringback event first
                         FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (uint) Tapi.LineCallbackMessage.LINE_CALLSTATE, 
-                            (IntPtr)Tapi.CallState.LINECALLSTATE_RINGBACK, IntPtr.Zero, new IntPtr(4));
+                            (IntPtr)Tapi.CallState.LINECALLSTATE_RINGBACK, IntPtr.Zero, (IntPtr)Tapi.MediaMode.LINEMEDIAMODE_INTERACTIVEVOICE);
                     }
                         
                     FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (uint) Tapi.LineCallbackMessage.LINE_CALLSTATE, 
-                        (IntPtr)state, IntPtr.Zero, new IntPtr(4));
+                        (IntPtr)state, IntPtr.Zero, (IntPtr)Tapi.MediaMode.LINEMEDIAMODE_INTERACTIVEVOICE);
                 }
             }
 
@@ -855,7 +855,7 @@ namespace UcFullDriver {
         private static void OnCallRemoved(Call call) {
             DebugOutput($"Removed: {call.MyTapiId}: {call.Dto.Id} : {call.SerializeToJson(Formatting.None)}");
             FnEventProc(HtLine, new IntPtr(call.SystemTapiId), (uint) Tapi.LineCallbackMessage.LINE_CALLSTATE, 
-                (IntPtr)Tapi.CallState.LINECALLSTATE_IDLE, IntPtr.Zero, new IntPtr(4));
+                (IntPtr)Tapi.CallState.LINECALLSTATE_IDLE, IntPtr.Zero, (IntPtr)Tapi.MediaMode.LINEMEDIAMODE_INTERACTIVEVOICE);
         }
 
         private static int TapiCallState(CallState callState) {
