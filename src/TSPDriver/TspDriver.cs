@@ -77,7 +77,6 @@ namespace UcFullDriver {
 
         public static unsafe int TSPI_lineAnswer(uint dwRequestID, uint* hCall, void* lpsUserUserInfo, uint dwSize) {
             DebugOutput($"+TSPI_lineAnswer({(uint)hCall})");
-            int UIResult = 0;
             
             var call = _tapiCalls[(int)hCall];
             if (call == null) {
@@ -85,14 +84,13 @@ namespace UcFullDriver {
             }
             _simpleClient.Answer(call.Dto.Id);
                     
-            FnCompletionProc(dwRequestID, UIResult);
+            FnCompletionProc(dwRequestID, 0);
             DebugOutput("-TSPI_lineAnswer()");
             return Tapi.cSuccess;
         }
 
         public static unsafe int TSPI_lineBlindTransfer(uint dwRequestID, uint* hCall, [MarshalAs(UnmanagedType.LPWStr)] string lpszDestAddress, uint dwCountryCode) {
             DebugOutput($"+TSPI_lineBlindTransfer({(uint)hCall})");
-            int UIResult = 0;
             
             var call = _tapiCalls[(int)hCall];
             if (call == null) {
@@ -100,7 +98,7 @@ namespace UcFullDriver {
             }
             _simpleClient.TransferBlind(call.Dto.Id, lpszDestAddress);
                     
-            FnCompletionProc(dwRequestID, UIResult);
+            FnCompletionProc(dwRequestID, 0);
             
             
             DebugOutput("-TSPI_lineBlindTransfer()");
@@ -108,10 +106,9 @@ namespace UcFullDriver {
         }
 
         public static unsafe int TSPI_lineClose(uint* hLine) {
-            uint hLineDW = (uint)hLine;
             _simpleClient?.Dispose();
             _job?.Dispose();
-            DebugOutput($"#TSPI_lineClose({hLineDW})");
+            DebugOutput($"#TSPI_lineClose({(uint)hLine})");
             return Tapi.cSuccess;
         }
 
@@ -129,7 +126,6 @@ namespace UcFullDriver {
 
         public static unsafe int TSPI_lineCompleteTransfer(uint dwRequestID, uint* hCall, uint* hConsultCall, uint* lphConfCall, uint dwTransferMode) {
             DebugOutput($"+TSPI_lineCompleteTransfer({(uint)hCall}, {(uint)hConsultCall}, {dwTransferMode})");
-            int UIResult = 0;
 
             var call = _tapiCalls[(int)hConsultCall];
             if (call == null) {
@@ -138,7 +134,7 @@ namespace UcFullDriver {
 
             _simpleClient.TransferComplete(call.Dto.Id);
                     
-            FnCompletionProc(dwRequestID, UIResult);
+            FnCompletionProc(dwRequestID, 0);
 
             DebugOutput("-TSPI_lineCompleteTransfer()");
             return Tapi.cSuccess;
@@ -161,7 +157,6 @@ namespace UcFullDriver {
 
         public static unsafe int TSPI_lineDrop(uint dwRequestID, uint* hCall, void* lpsUserUserInfo, uint dwSize) {
             DebugOutput($"+TSPI_lineDrop({(uint)hCall})");
-            int UIResult = 0;
             
             var call = _tapiCalls[(int)hCall];
             if (call == null) {
@@ -169,7 +164,7 @@ namespace UcFullDriver {
             }
             _simpleClient.Hangup(call.Dto.Id);
                     
-            FnCompletionProc(dwRequestID, UIResult);
+            FnCompletionProc(dwRequestID, 0);
             
             DebugOutput("-TSPI_lineDrop()");
             return Tapi.cSuccess;
@@ -189,7 +184,6 @@ namespace UcFullDriver {
             DebugOutput($"+TSPI_lineGetAddressCaps({dwDeviceID}, {dwAddressID})");
             int UsedSize = 0;
             int OffsetSize = 0;
-            string Addr = DeviceTel;
 
             IntPtr lp = new IntPtr(lpAddressCaps);
             int dwTotalSize = Marshal.ReadInt32(lp);
@@ -248,7 +242,7 @@ namespace UcFullDriver {
             Caps.dwAddressFeatures = (uint)(Tapi.AddressFeature.LINEADDRFEATURE_FORWARD | Tapi.AddressFeature.LINEADDRFEATURE_MAKECALL | Tapi.AddressFeature.LINEADDRFEATURE_PICKUP);
             
             if (dwTotalSize > 252) {
-                Caps.dwAddressOffset = (int)Tapi.cLineAddressCaps + AddNextData(ref Caps.Data, ref UsedSize, ref OffsetSize, Addr);
+                Caps.dwAddressOffset = (int)Tapi.cLineAddressCaps + AddNextData(ref Caps.Data, ref UsedSize, ref OffsetSize, DeviceTel);
                 Caps.dwAddressSize = OffsetSize;
             }
             Caps.dwUsedSize = (int)Tapi.cLineAddressCaps + UsedSize;
@@ -357,7 +351,7 @@ namespace UcFullDriver {
             Info.dwBearerMode = (uint)Tapi.BearerMode.LINEBEARERMODE_VOICE;
             Info.dwReason = (uint) Tapi.CallReason.DIRECT;
             Info.dwNeededSize = (int)(Tapi.cLineCallInfo + UsedSize);
-            Info.dwUsedSize = Math.Min((int)dwTotalSize, Info.dwNeededSize);
+            Info.dwUsedSize = Math.Min(dwTotalSize, Info.dwNeededSize);
             Marshal.StructureToPtr(Info, new IntPtr(lpCallInfo), false);
             
             
@@ -400,7 +394,6 @@ namespace UcFullDriver {
             int UsedSize = 0;
             
             var wellKnownAppName = (string)Registry.GetValue(@"HKEY_LOCAL_MACHINE\SOFTWARE\Integrator Tapi Driver", @"DisplayName", "");
-            string Address = ProviderName;
             string Name = DeviceName;
             
             IntPtr lp = new IntPtr(lpLineDevCaps);
@@ -441,7 +434,7 @@ namespace UcFullDriver {
                 Caps.dwLineNameSize = OffsetSize;
                 Caps.dwProviderInfoOffset = (int)Tapi.cLineDevCaps + AddNextData(ref Caps.Data, ref UsedSize, ref OffsetSize, wellKnownAppName);
                 Caps.dwProviderInfoSize = OffsetSize;
-                Caps.dwSwitchInfoOffset = (int)Tapi.cLineDevCaps + AddNextData(ref Caps.Data, ref UsedSize, ref OffsetSize, Address);
+                Caps.dwSwitchInfoOffset = (int)Tapi.cLineDevCaps + AddNextData(ref Caps.Data, ref UsedSize, ref OffsetSize, ProviderName);
                 Caps.dwSwitchInfoSize = OffsetSize;
             }
             
@@ -554,7 +547,6 @@ namespace UcFullDriver {
 
         public static unsafe int TSPI_lineHold(uint dwRequestID, uint* hCall) {
             DebugOutput($"+TSPI_lineHold({(uint)hCall})");
-            int UIResult = 0;
             
             var call = _tapiCalls[(int)hCall];
             if (call == null) {
@@ -563,7 +555,7 @@ namespace UcFullDriver {
 
             _simpleClient.Hold(call.Dto.Id);
             
-            FnCompletionProc(dwRequestID, UIResult);
+            FnCompletionProc(dwRequestID, 0);
             DebugOutput("-TSPI_lineHold()");
             return Tapi.cSuccess;
         }
@@ -628,7 +620,6 @@ namespace UcFullDriver {
             Tapi.TUISPICREATEDIALOGINSTANCEPARAMS sess = new Tapi.TUISPICREATEDIALOGINSTANCEPARAMS();
           
             string UIDLLName = Assembly.GetExecutingAssembly().Location;
-            IntPtr bytes = Marshal.StringToHGlobalAnsi(url.ToString());
             sess.dwRequestID = dwRequestID;
             sess.hdDlgInst = (int*) 101;
             sess.lpszUIDLLName = UIDLLName;
@@ -642,7 +633,6 @@ namespace UcFullDriver {
                 ptr, IntPtr.Zero, IntPtr.Zero);
             DebugOutput("-MakeCallThroughUi:FnEventProc()");
             Marshal.FreeHGlobal(ptr);
-            Marshal.FreeHGlobal(bytes);
             DebugOutput("-MakeCallThroughUi()");
         }
 
@@ -650,7 +640,6 @@ namespace UcFullDriver {
             Tapi.TUISPICREATEDIALOGINSTANCEPARAMS sess = new Tapi.TUISPICREATEDIALOGINSTANCEPARAMS();
             DebugOutput("+SendCommandToDialog("+command+")");
             string UIDLLName = Assembly.GetExecutingAssembly().Location;
-            IntPtr bytes = Marshal.StringToHGlobalAnsi(command);
             sess.dwRequestID = dwRequestID;
             sess.hdDlgInst = (int*) 101;
             sess.lpszUIDLLName = UIDLLName;
@@ -684,7 +673,6 @@ namespace UcFullDriver {
             DebugOutput($"-SendCommandToDialog:FnEventProc()");
             
             Marshal.FreeHGlobal(ptr);
-            Marshal.FreeHGlobal(bytes);
             DebugOutput("-SendCommandToDialog()");
             return true;
         }
@@ -923,7 +911,6 @@ namespace UcFullDriver {
 
         public static unsafe int TSPI_lineRedirect(uint dwRequestID, uint* hCall, [MarshalAs(UnmanagedType.LPWStr)] string lpszDestAddress, uint dwCountryCode) {
             DebugOutput($"+TSPI_lineRedirect({(uint)hCall}, {lpszDestAddress})");
-            int UIResult = 0;
             
             var call = _tapiCalls[(int)hCall];
             if (call == null) {
@@ -931,7 +918,7 @@ namespace UcFullDriver {
             }
             _simpleClient.Deflect(call.Dto.Id, lpszDestAddress);
                     
-            FnCompletionProc(dwRequestID, UIResult);
+            FnCompletionProc(dwRequestID, 0);
             
             
             DebugOutput("-TSPI_lineRedirect()");
@@ -971,13 +958,12 @@ namespace UcFullDriver {
 
         public static unsafe int TSPI_lineSetupTransfer(uint dwRequestID, uint* hCall, uint* htConsultCall, void* lphConsultCall, void* lpCallParams) {
             DebugOutput($"+TSPI_lineSetupTransfer({(uint)hCall})");
-            int UIResult = 0;
             var call = _tapiCalls[(int)hCall];
             if (call == null) {
                 return ErrorOutput("-TSPI_lineSetupTransfer(CallNotFound)", (int) Tapi.TapiError.LINEERR_INVALCALLHANDLE);
             }
             
-            FnCompletionProc(dwRequestID, UIResult);
+            FnCompletionProc(dwRequestID, 0);
             DebugOutput("-TSPI_lineSetupTransfer()");
             return Tapi.cSuccess;
         }
@@ -991,7 +977,6 @@ namespace UcFullDriver {
 
         public static unsafe int TSPI_lineUnhold(uint dwRequestID, uint* hCall) {
             DebugOutput($"+TSPI_lineUnhold({(uint)hCall})");
-            int UIResult = 0;
             var call = _tapiCalls[(int)hCall];
             if (call == null) {
                 return ErrorOutput("-TSPI_lineUnhold(CallNotFound)", (int) Tapi.TapiError.LINEERR_INVALCALLHANDLE);
@@ -999,7 +984,7 @@ namespace UcFullDriver {
             
             _simpleClient.Unhold(call.Dto.Id);
             
-            FnCompletionProc(dwRequestID, UIResult);
+            FnCompletionProc(dwRequestID, 0);
             DebugOutput("-TSPI_lineUnhold()");
 
             return Tapi.cSuccess;
@@ -1164,7 +1149,7 @@ namespace UcFullDriver {
         public static unsafe int TUISPI_lineConfigDialog(Tapi.TUISPIDLLCallback_Delegate lpfnUIDLLCallback, uint dwDeviceID, 
             uint* hwndOwner, string lpszDeviceClass) {
             DebugOutput($"+TUISPI_lineConfigDialog({dwDeviceID}, {lpszDeviceClass})");
-            Configure(lpfnUIDLLCallback, (int)Tapi.TUISPIDLLObjectType.TUISPIDLL_OBJECT_LINEID, dwDeviceID);
+            Configure(lpfnUIDLLCallback, (uint)Tapi.TUISPIDLLObjectType.TUISPIDLL_OBJECT_LINEID, dwDeviceID);
             DebugOutput("-TUISPI_lineConfigDialog()");
             return Tapi.cSuccess;
         }
@@ -1173,7 +1158,7 @@ namespace UcFullDriver {
         public static unsafe int TUISPI_providerConfig(Tapi.TUISPIDLLCallback_Delegate lpfnUIDLLCallback, uint* hwndOwner,
             uint dwPermanentProviderID) {
             DebugOutput($"+TUISPI_providerConfig({(uint)hwndOwner}, {dwPermanentProviderID})");
-            Configure(lpfnUIDLLCallback, (int)Tapi.TUISPIDLLObjectType.TUISPIDLL_OBJECT_PROVIDERID, dwPermanentProviderID);
+            Configure(lpfnUIDLLCallback, (uint)Tapi.TUISPIDLLObjectType.TUISPIDLL_OBJECT_PROVIDERID, dwPermanentProviderID);
             DebugOutput("-TUISPI_providerConfig()");
             return Tapi.cSuccess;
         }
