@@ -512,7 +512,7 @@ namespace UcFullDriver {
             int FullSize = Marshal.SizeOf(Caps);
             if (dwTotalSize < FullSize) {
                 Marshal.WriteInt32(lp, 4, FullSize);
-                DebugOutput($"-TSPI_lineGetLineDevStatus(NeededSize:{FullSize}/{dwTotalSize})");
+                DebugOutput($"-TSPI_lineGetTranslateCaps(NeededSize:{FullSize}/{dwTotalSize})");
                 return Tapi.cSuccess;
             }
 
@@ -601,8 +601,8 @@ namespace UcFullDriver {
             var args = (object[]) state;
             uint dwRequestId = (uint) args[0];
             Int32 systemId = (Int32) args[1];
-            string url = (string) args[2];
-            DebugOutput($"TSPI_lineMakeCall.Thread({dwRequestId}, {systemId}, {url})");
+            string destAddress = (string) args[2];
+            DebugOutput($"TSPI_lineMakeCall.Thread({dwRequestId}, {systemId}, {destAddress})");
 
             Thread.Sleep(5000);
             if (_tapiCalls.PendingSystemId == systemId) {
@@ -775,8 +775,8 @@ namespace UcFullDriver {
                 }
             }
 
-            if (e.Command is MakeCallThroughUiDto dto2) {
-               MakeCallUrl = dto2.Payload.Url;
+            if (e.Command is MakeCallThroughUiDto uiDto) {
+               MakeCallUrl = uiDto.Payload.Url;
                MakeCallEvent.Set();
             }
         }
@@ -1125,20 +1125,20 @@ namespace UcFullDriver {
         public static unsafe int TSPI_providerGenericDialogData(uint* dwObjectID, uint dwObjectType, [MarshalAs(UnmanagedType.LPStr)] StringBuilder lpParams, uint dwSize) {
             var cmd = lpParams.ToString().Left(6);
             var data = lpParams.ToString().Substring(7);
-            var tempSettingsFilePath = GetConfigurationFilePath();
+            var settingsFilePath = GetConfigurationFilePath();
             
             switch (cmd) {
                 case "GetCfg": {
                     string content = "";
-                    if (File.Exists(tempSettingsFilePath)) {
-                        content = File.ReadAllText(tempSettingsFilePath);
+                    if (File.Exists(settingsFilePath)) {
+                        content = File.ReadAllText(settingsFilePath);
                     }
                     lpParams.Clear();
                     lpParams.Append(content);
                     break;
                 }
                 case "SetCfg": {
-                    File.WriteAllText(tempSettingsFilePath, data);
+                    File.WriteAllText(settingsFilePath, data);
                     break;
                 }
             }
